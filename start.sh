@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Starts the site on http://127.0.0.1:8080: fastcgi-mono-server4 serving src/, and nginx in front of it.
+# Build first (dotnet build). Stops what it started when it ends.
+cd "$(dirname "$0")" || exit 1
+mkdir -p run
+trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT
+trap 'exit 0' INT TERM
+fastcgi-mono-server4 /applications=/:"$PWD/src" /socket=tcp:127.0.0.1:9000 &
+nginx -p "$PWD" -c nginx.conf &
+wait -n
