@@ -1,9 +1,11 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace sysBase.Tests;
 
 public class ImportExcelTests : IClassFixture<Site>
 {
+    static readonly byte[] Workbook = File.ReadAllBytes(Path.Combine(Site.Root, "tests/data/import.xlsx"));
     readonly Site site;
 
     public ImportExcelTests(Site site)
@@ -19,5 +21,25 @@ public class ImportExcelTests : IClassFixture<Site>
     {
         Assert.Contains("$.MessageBox('请选择文件')", site.Post(button));
         Assert.Contains("$.MessageBox(\"文件格式不正确！\")", site.Post(button, "a.txt", new byte[] { 1 }));
+    }
+
+    [Fact]
+    public void UploadExcel_CopiesTheSheetIntoANewTable()
+    {
+        string html = site.Post("Button2", "import.xlsx", Workbook, "?userParam=p'1");
+        string table = Regex.Match(html, @"stepNext\(2\);.*onImportExcelSuccess\('(tmpExcel1_\d{14}_\d{4})','p\\u00271'\)").Groups[1].Value;
+        Assert.Equal("姓名 varchar,金额 decimal,日期 datetime,备注 varchar,F5 varchar|张三,12.500000,2026-01-02,甲,x|李四,3.000000,2026-02-03,,y",
+            Site.Query("select * from " + table));
+    }
+
+    [Fact]
+    public void UploadExcel1_LogsEachStep()
+    {
+        string html = site.Post("Button3", "import.xlsx", Workbook);
+        Match done = Regex.Match(html, @"<script>if\(window.parent.onImportExcelSuccess\){window.parent.onImportExcelSuccess\('tmpExcel1_(\d{14}_\d{4})',''\)");
+        Assert.True(done.Success, html);
+        string stamp = done.Groups[1].Value;
+        string log = File.ReadAllText(Path.Combine(Site.Root, "src/Log/import_excelLog" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+        Assert.Matches("文件名 .*" + stamp + "import.xlsx\\s.*生成datatable成功\\s.*开始创建数据表：\\s.*创建数据库表成功\\s.*复制数据表成功", log);
     }
 }

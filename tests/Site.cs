@@ -1,4 +1,6 @@
+using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace sysBase.Tests;
@@ -27,6 +29,19 @@ public sealed class Site : IDisposable
             form.Add(new ByteArrayContent(file), "FileUpload1", fileName);
         form.Add(new StringContent("x"), button);
         return http.PostAsync(Url + query, form).Result.Content.ReadAsStringAsync().Result;
+    }
+
+    // Runs sql on the stand-in SQL Server through the page's connection string: "column type,…|value,…|…".
+    public static string Query(string sql)
+    {
+        string connStr = Regex.Match(File.ReadAllText(Path.Combine(Root, "src/Web.config")), "connectionString=\"([^\"]*)\"").Groups[1].Value;
+        using var conn = new SqlConnection(connStr);
+        conn.Open();
+        using var reader = new SqlCommand(sql, conn).ExecuteReader();
+        var parts = new List<string> { string.Join(",", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetName(i) + " " + reader.GetDataTypeName(i))) };
+        while (reader.Read())
+            parts.Add(string.Join(",", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) is DateTime d ? d.ToString("yyyy-MM-dd") : Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture))));
+        return string.Join("|", parts);
     }
 
     public void Dispose()
