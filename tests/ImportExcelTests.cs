@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -41,5 +42,22 @@ public class ImportExcelTests : IClassFixture<Site>
         string stamp = done.Groups[1].Value;
         string log = File.ReadAllText(Path.Combine(Site.Root, "src/Log/import_excelLog" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
         Assert.Matches("文件名 .*" + stamp + "import.xlsx\\s.*生成datatable成功\\s.*开始创建数据表：\\s.*创建数据库表成功\\s.*复制数据表成功", log);
+    }
+
+    [Fact]
+    public void Button1Click_ImportsThroughOpenrowsetAndDropsEarlierDaysTables()
+    {
+        Site.Query("IF NOT EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[tmpExcel_20000101000000_0000]') AND type in (N'U'))BEGIN create table tmpExcel_20000101000000_0000([a] int) END");
+        string html = site.Post("Button1", "import.xlsx", Workbook, "?userParam=q");
+        string table = Regex.Match(html, @"stepNext\(2\);.*onImportExcelSuccess\('(tmpExcel_\d{14}_\d{4})','q'\)").Groups[1].Value;
+        Assert.Equal("姓名 nvarchar,金额 float,日期 datetime,备注 nvarchar,F5 nvarchar|张三,12.5,2026-01-02,甲,x|李四,3,2026-02-03,,y",
+            Site.Query("select * from " + table));
+        Assert.Contains("Invalid object name", Assert.Throws<SqlException>(() => Site.Query("select * from tmpExcel_20000101000000_0000")).Message);
+    }
+
+    [Fact]
+    public void Button1Click_ReportsAWorkbookTheServerCannotRead()
+    {
+        Assert.Matches("\\$.MessageBox\\(\"导入数据库时出错：[^\"]+\"\\);stepNext\\(1\\)", site.Post("Button1", "bad.xlsx", new byte[] { 1, 2, 3 }));
     }
 }

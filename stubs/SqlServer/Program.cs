@@ -1,8 +1,10 @@
 // Stand-in for SQL Server, which no package serves here: a TDS server on 127.0.0.1 (port: first argument), tables
-// in memory, running just what the page sends (createsqltable, SqlBulkCopy) and select * from T.
-// Anything else, or an unknown table, gets a TDS error.
+// in memory, running just what the page sends (createsqltable, SqlBulkCopy, Button1_Click's batch, read through
+// stubs/OleDb.cs) and select * from T. Anything else, or an unknown table, gets a TDS error.
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.OleDb;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -159,6 +161,20 @@ class Program
             Table table = Find(m.Groups[1].Value);
             WriteResult(w, table.Columns, table.Rows, 0x10);
         }
+        else if ((m = Regex.Match(sql, @"Name like '(.*?)' and\s+Name not like '(.*?)'.*select \* into (\S+) from OPENROWSET\('[^']*',\s*'[^']*DATABASE=((?:[^']|'')*)',\s*(\w+)\$\)\s*$", opts)).Success)
+        {
+            foreach (string name in tables.Keys.Where(n => Like(n, m.Groups[1].Value) && !Like(n, m.Groups[2].Value)).ToList())
+                tables.Remove(name);
+            DataTable dt = new DataTable();
+            new OleDbDataAdapter("select * from [" + m.Groups[5].Value + "$]", "Data Source=" + m.Groups[4].Value.Replace("''", "'")).Fill(dt);
+            Table table = new Table();
+            foreach (DataColumn c in dt.Columns)
+                table.Columns.Add(ParseType(c.ColumnName, c.DataType == typeof(double) ? "float" : c.DataType == typeof(DateTime) ? "datetime" : "nvarchar(255)"));
+            foreach (DataRow row in dt.Rows)
+                table.Rows.Add(row.ItemArray.Select(v => v == DBNull.Value ? null : v).ToArray());
+            tables[Name(m.Groups[3].Value)] = table;
+            Done(w, 0x10, table.Rows.Count);
+        }
         else
             throw new NotSupportedException("The stand-in SQL Server does not run this statement: " + sql);
         return null;
@@ -213,6 +229,12 @@ class Program
         if (!tables.TryGetValue(Name(name), out table))
             throw new Exception("Invalid object name '" + Name(name) + "'.");
         return table;
+    }
+
+    //T-SQL LIKE：% 任意个字符，_ 一个字符
+    static bool Like(string value, string pattern)
+    {
+        return Regex.IsMatch(value, "^" + Regex.Escape(pattern).Replace("%", ".*").Replace("_", ".") + "$", opts);
     }
 
     static Column ParseType(string name, string type)
