@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the site on http://127.0.0.1:8080: the stand-in SQL Server on the port src/Web.config names,
 # fastcgi-mono-server4 serving src/, and nginx in front of it.
-# Build first (dotnet build). Stops what it started when it ends.
+# Stops what it started when it ends.
 cd "$(dirname "$0")" || exit 1
 mkdir -p run
 trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT

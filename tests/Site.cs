@@ -31,7 +31,7 @@ public sealed class Site : IDisposable
         return http.PostAsync(Url + query, form).Result.Content.ReadAsStringAsync().Result;
     }
 
-    // Runs sql on the stand-in SQL Server through the page's connection string: "column type,…|value,…|…".
+    // Runs sql on the stand-in SQL Server: "column type,…|value,…|…".
     public static string Query(string sql)
     {
         string connStr = Regex.Match(File.ReadAllText(Path.Combine(Root, "src/Web.config")), "connectionString=\"([^\"]*)\"").Groups[1].Value;

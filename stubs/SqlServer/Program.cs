@@ -99,14 +99,12 @@ class Program
     {
         MemoryStream ms = new MemoryStream();
         byte[] header;
+        type = 0;
         do
         {
             header = reader.ReadBytes(8);
             if (header.Length < 8)
-            {
-                type = 0;
                 return null;
-            }
             byte[] data = reader.ReadBytes((header[2] << 8 | header[3]) - 8);
             ms.Write(data, 0, data.Length);
         } while ((header[1] & 1) == 0);
