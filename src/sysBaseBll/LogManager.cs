@@ -24,7 +24,10 @@ namespace sysBaseBll
             string path = string.IsNullOrEmpty(LogPath) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log") : LogPath;
             Directory.CreateDirectory(path);
             string file = Path.Combine(path, LogFielPrefix + logFile.ToString() + DateTime.Now.ToString("yyyyMMdd") + ".log");
-            File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + msg + Environment.NewLine);
+            lock (typeof(LogManager))
+            {
+                File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + msg + Environment.NewLine);
+            }
         }
     }
 }
