@@ -6,7 +6,8 @@ namespace sysBase.Tests;
 
 public class ImportExcelTests : IClassFixture<Site>
 {
-    static readonly byte[] Workbook = File.ReadAllBytes(Path.Combine(Site.Root, "tests/data/import.xlsx"));
+    static readonly byte[] Workbook = Data("import.xlsx");
+    static byte[] Data(string name) => File.ReadAllBytes(Path.Combine(Site.Root, "tests/data", name));
     readonly Site site;
 
     public ImportExcelTests(Site site)
@@ -18,10 +19,11 @@ public class ImportExcelTests : IClassFixture<Site>
     [InlineData("Button1")]
     [InlineData("Button2")]
     [InlineData("Button3")]
-    public void EachButton_RefusesNoFileAndOtherExtensions(string button)
+    public void EachButton_ReportsNoFileOtherExtensionsAndNoSheet1(string button)
     {
         Assert.Contains("$.MessageBox('请选择文件')", site.Post(button));
         Assert.Contains("$.MessageBox(\"文件格式不正确！\")", site.Post(button, "a.txt", new byte[] { 1 }));
+        Assert.Contains("is not a valid name.\");", site.Post(button, "other.xlsx", Data("other.xlsx")));
     }
 
     [Fact]
@@ -31,6 +33,14 @@ public class ImportExcelTests : IClassFixture<Site>
         string table = Regex.Match(html, @"stepNext\(2\);.*onImportExcelSuccess\('(tmpExcel1_\d{14}_\d{4})','p\\u00271'\)").Groups[1].Value;
         Assert.Equal("姓名 varchar,金额 decimal,日期 datetime,备注 varchar,F5 varchar|张三,12.500000,2026-01-02,甲,x|李四,3.000000,2026-02-03,,y",
             Site.Query("select * from " + table));
+    }
+
+    [Theory]
+    [InlineData("Button2")]
+    [InlineData("Button3")]
+    public void UploadExcel_ReportsDatabaseErrorsAsScriptText(string button)
+    {
+        Assert.Contains("The identifier that starts with \\u0027规格说明（请按\\\"", site.Post(button, "long.xlsx", Data("long.xlsx")));
     }
 
     [Fact]
@@ -53,11 +63,5 @@ public class ImportExcelTests : IClassFixture<Site>
         Assert.Equal("姓名 nvarchar,金额 float,日期 datetime,备注 nvarchar,F5 nvarchar|张三,12.5,2026-01-02,甲,x|李四,3,2026-02-03,,y",
             Site.Query("select * from " + table));
         Assert.Contains("Invalid object name", Assert.Throws<SqlException>(() => Site.Query("select * from tmpExcel_20000101000000_0000")).Message);
-    }
-
-    [Fact]
-    public void Button1Click_ReportsAWorkbookTheServerCannotRead()
-    {
-        Assert.Matches("\\$.MessageBox\\(\"导入数据库时出错：[^\"]+\"\\);stepNext\\(1\\)", site.Post("Button1", "bad.xlsx", new byte[] { 1, 2, 3 }));
     }
 }

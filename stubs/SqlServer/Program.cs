@@ -134,7 +134,12 @@ class Program
             {
                 Table table = new Table();
                 foreach (Match c in Regex.Matches(m.Groups[2].Value, @"\[((?:[^\]]|\]\])*)\]\s+(\w+(?:\(\d+(?:,\d+)?\))?)"))
-                    table.Columns.Add(ParseType(c.Groups[1].Value.Replace("]]", "]"), c.Groups[2].Value));
+                {
+                    string name = c.Groups[1].Value.Replace("]]", "]");
+                    if (name.Length > 128)
+                        throw new Exception("The identifier that starts with '" + name.Substring(0, 128) + "' is too long. Maximum length is 128.");
+                    table.Columns.Add(ParseType(name, c.Groups[2].Value));
+                }
                 tables[Name(m.Groups[1].Value)] = table;
             }
             Done(w, 0, 0);

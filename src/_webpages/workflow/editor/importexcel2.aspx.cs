@@ -94,7 +94,7 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 catch (Exception err)
                 {
                     string msg = err.Message.Replace("\r\n", " ").Replace("\n", " ").Replace("\"", "'");
-                    this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>$.MessageBox(\"导入数据库时出错：" + msg + "\");stepNext(1);</script>");
+                    this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>$.MessageBox(\"导入数据库时出错：" + HttpUtility.JavaScriptStringEncode(msg) + "\");stepNext(1);</script>");
                 }
             }
             catch (Exception err)
@@ -183,7 +183,7 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                     catch (Exception err)
                     {
                         string msg = err.Message.Replace("\r\n", " ").Replace("\n", " ");
-                        this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>$.MessageBox(\"插入到数据库发生错误：" + msg + "\");stepNext(1);</script>");
+                        this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>$.MessageBox(\"插入到数据库发生错误：" + HttpUtility.JavaScriptStringEncode(msg) + "\");stepNext(1);</script>");
                     }
 
                 }
@@ -281,7 +281,7 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                     catch (Exception err)
                     {
                         string msg = err.Message.Replace("\r\n", " ").Replace("\n", " ");
-                        this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>$.MessageBox(\"插入到数据库发生错误：" + msg + "\");</script>");
+                        this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>$.MessageBox(\"插入到数据库发生错误：" + HttpUtility.JavaScriptStringEncode(msg) + "\");</script>");
                     }
 
                 }
@@ -325,7 +325,7 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
         }
         else
