@@ -68,14 +68,13 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 string fileType = FileUpload1.FileName.Substring(indexof, FileUpload1.FileName.Length - indexof).ToLower();
 
 
-                string mailUrl = savepath + "\\" + filename;
-                string pythonFile = mailUrl;
+                string filepath = savepath + "\\" + filename;
                 string ProviderName = "Microsoft.ACE.OLEDB.12.0";
                 string DataString = "Excel 12.0";
                 string name = DateTime.Now.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                 //无头，字段名为 column0 column1 column2等;HDR=YES 第一行为字段名
 
-                string cmdText = string.Format("declare @tname varchar(max) set @tname='' select @tname=@tname + Name + ',' from sysobjects where xtype='U' and  Name like 'tmpExcel_%' and Name not like 'tmpExcel_{0}%' if(len(@tname)>0)begin select @tname='drop table ' + left(@tname,len(@tname)-1) exec(@tname) end select * into tmpExcel_" + filetime + " from OPENROWSET('{1}','{2};HDR=YES;DATABASE={3}',sheet1$)", name, ProviderName, DataString, pythonFile.Replace("'", "''"));
+                string cmdText = string.Format("declare @tname varchar(max) set @tname='' select @tname=@tname + Name + ',' from sysobjects where xtype='U' and  Name like 'tmpExcel_%' and Name not like 'tmpExcel_{0}%' if(len(@tname)>0)begin select @tname='drop table ' + left(@tname,len(@tname)-1) exec(@tname) end select * into tmpExcel_" + filetime + " from OPENROWSET('{1}','{2};HDR=YES;DATABASE={3}',sheet1$)", name, ProviderName, DataString, filepath.Replace("'", "''"));
 
                 string connStr = ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
                 sysBaseDAL.common.sqlHelper sqlHelper = new sysBaseDAL.common.sqlHelper(connStr);
@@ -154,10 +153,9 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 FileUpload1.SaveAs(savepath + "//" + filename);
 
             
-                string mailUrl = savepath + "\\" + filename;
-                string pythonFile = mailUrl;
+                string filepath = savepath + "\\" + filename;
 
-                DataTable dtSelect = GetList(pythonFile,"Sheet1"); //执行
+                DataTable dtSelect = GetList(filepath,"Sheet1"); //执行
 
 
                 
@@ -251,11 +249,10 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 sysBaseBll.LogManager.LogFielPrefix = "import_excel";
                 sysBaseBll.LogManager.LogPath = string.Empty;
                 sysBaseBll.LogManager.WriteLog(sysBaseBll.LogFile.Log, "开始记录");
-                string mailUrl = savepath + "\\" + filename;
-                sysBaseBll.LogManager.WriteLog(sysBaseBll.LogFile.Log, "文件名 " + mailUrl);
-                string pythonFile = mailUrl;
+                string filepath = savepath + "\\" + filename;
+                sysBaseBll.LogManager.WriteLog(sysBaseBll.LogFile.Log, "文件名 " + filepath);
 
-                DataTable dtSelect = GetList(pythonFile, "Sheet1"); //执行
+                DataTable dtSelect = GetList(filepath, "Sheet1"); //执行
 
 
 
