@@ -64,10 +64,6 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 }
                 FileUpload1.SaveAs(savepath + "//" + filename);
 
-                int indexof = FileUpload1.FileName.LastIndexOf(".") + 1;
-                string fileType = FileUpload1.FileName.Substring(indexof, FileUpload1.FileName.Length - indexof).ToLower();
-
-
                 string filepath = savepath + "\\" + filename;
                 string ProviderName = "Microsoft.ACE.OLEDB.12.0";
                 string DataString = "Excel 12.0";
@@ -80,14 +76,14 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 sysBaseDAL.common.sqlHelper sqlHelper = new sysBaseDAL.common.sqlHelper(connStr);
                 try
                 {
-                    int R1 = sqlHelper.commExec(cmdText);
+                    sqlHelper.commExec(cmdText);
                     try
                     {
                         System.IO.File.Delete(savepath + "//" + filename);
                     }
                     catch
                     { }
-                    string userParam = (Request.QueryString["userParam"] == null ? "" : Request.QueryString["userParam"].ToString());
+                    string userParam = (Request.QueryString["userParam"] == null ? "" : Request.QueryString["userParam"]);
                     this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>stepNext(2);if(window.parent.onImportExcelSuccess){window.parent.onImportExcelSuccess('tmpExcel_" + filetime + "','" + HttpUtility.JavaScriptStringEncode(userParam) + "');}</script>");
                 }
                 catch (Exception err)
@@ -161,8 +157,6 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 
                 if (dtSelect != null)
                 {
-                    string connStr = ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
-
                     try
                     {
 
@@ -175,7 +169,7 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                         }
                         catch
                         { }
-                        string userParam = (Request.QueryString["userParam"] == null ? "" : Request.QueryString["userParam"].ToString());
+                        string userParam = (Request.QueryString["userParam"] == null ? "" : Request.QueryString["userParam"]);
                         this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>stepNext(2);if(window.parent.onImportExcelSuccess){window.parent.onImportExcelSuccess('tmpExcel1_" + filetime + "','" + HttpUtility.JavaScriptStringEncode(userParam) + "');}</script>");
                     }
                     catch (Exception err)
@@ -259,8 +253,6 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 sysBaseBll.LogManager.WriteLog(sysBaseBll.LogFile.Log, "生成datatable成功");
                 if (dtSelect != null)
                 {
-                    string connStr = ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
-
                     try
                     {
                         sysBaseBll.LogManager.WriteLog(sysBaseBll.LogFile.Log, "开始创建数据表：");
@@ -272,7 +264,7 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                         }
                         catch
                         { }
-                        string userParam = (Request.QueryString["userParam"] == null ? "" : Request.QueryString["userParam"].ToString());
+                        string userParam = (Request.QueryString["userParam"] == null ? "" : Request.QueryString["userParam"]);
                         this.ClientScript.RegisterStartupScript(this.GetType(), "", "<script>if(window.parent.onImportExcelSuccess){window.parent.onImportExcelSuccess('tmpExcel1_" + filetime + "','" + HttpUtility.JavaScriptStringEncode(userParam) + "');}</script>");
                     }
                     catch (Exception err)
