@@ -302,15 +302,14 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 OleDbConnection conn = new OleDbConnection(ConnectionString);
                 conn.Open();
 
-                OleDbDataAdapter custDA = null;
-                custDA = new OleDbDataAdapter(sql_select, ConnectionString);
+                OleDbDataAdapter adapter = new OleDbDataAdapter(sql_select, ConnectionString);
 
-                DataTable custDS = new DataTable();
+                DataTable dt = new DataTable();
 
-                custDA.Fill(custDS);
+                adapter.Fill(dt);
                 conn.Close();
                 conn.Dispose();
-                return custDS;
+                return dt;
             }
             catch (Exception)
             {
