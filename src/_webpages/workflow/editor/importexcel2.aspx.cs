@@ -67,10 +67,10 @@ public class Base_FileUpload_ImportExcel : System.Web.UI.Page
                 string filepath = savepath + "\\" + filename;
                 string ProviderName = "Microsoft.ACE.OLEDB.12.0";
                 string DataString = "Excel 12.0";
-                string name = DateTime.Now.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
+                string today = DateTime.Now.ToString("yyyyMMdd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                 //无头，字段名为 column0 column1 column2等;HDR=YES 第一行为字段名
 
-                string cmdText = string.Format("declare @tname varchar(max) set @tname='' select @tname=@tname + Name + ',' from sysobjects where xtype='U' and  Name like 'tmpExcel_%' and Name not like 'tmpExcel_{0}%' if(len(@tname)>0)begin select @tname='drop table ' + left(@tname,len(@tname)-1) exec(@tname) end select * into tmpExcel_" + filetime + " from OPENROWSET('{1}','{2};HDR=YES;DATABASE={3}',sheet1$)", name, ProviderName, DataString, filepath.Replace("'", "''"));
+                string cmdText = string.Format("declare @tname varchar(max) set @tname='' select @tname=@tname + Name + ',' from sysobjects where xtype='U' and  Name like 'tmpExcel_%' and Name not like 'tmpExcel_{0}%' if(len(@tname)>0)begin select @tname='drop table ' + left(@tname,len(@tname)-1) exec(@tname) end select * into tmpExcel_" + filetime + " from OPENROWSET('{1}','{2};HDR=YES;DATABASE={3}',sheet1$)", today, ProviderName, DataString, filepath.Replace("'", "''"));
 
                 string connStr = ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
                 sysBaseDAL.common.sqlHelper sqlHelper = new sysBaseDAL.common.sqlHelper(connStr);
